@@ -56,7 +56,7 @@ namespace CyneFen.Core.Services
         /// <summary>
         /// Validate a condition
         /// </summary>
-        public (bool IsValid, string? ErrorMessage) ValidateCondition(string condition)
+        public (bool IsValid, string? Error) ValidateCondition(string condition)
         {
             try
             {
