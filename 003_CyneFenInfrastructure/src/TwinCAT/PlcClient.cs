@@ -3,8 +3,10 @@ using System.Collections.Generic;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
+using TwinCAT;
 using TwinCAT.Ads;
 using TwinCAT.Ads.Reactive;
+using TwinCAT.Ads.TypeSystem;
 using CyneFen.Shared.DTOs;
 using CyneFen.Shared.Enums;
 using CyneFen.Shared.Models;
@@ -536,12 +538,39 @@ public class PlcClient : IDisposable
     /// <summary>
     /// Browse PLC symbols
     /// </summary>
-    public Task<List<SymbolInfo>> BrowseSymbolsAsync(string? parentPath = null)
+    public async Task<List<SymbolInfo>> BrowseSymbolsAsync(string? parentPath = null)
     {
         EnsureConnected();
 
-        _logger.LogWarning("BrowseSymbolsAsync is not yet fully implemented for PLC {Name}", _config.Name);
-        return Task.FromResult(new List<SymbolInfo>());
+        try
+        {
+            return await Task.Run(() =>
+            {
+                // Flat mode lists every symbol by its full instance path, so "below parentPath" is a
+                // prefix match on "parentPath.".
+                var loader = SymbolLoaderFactory.Create(_adsClient!, new SymbolLoaderSettings(SymbolsLoadMode.Flat));
+                var symbols = new List<SymbolInfo>();
+                foreach (var symbol in loader.Symbols)
+                {
+                    if (parentPath != null &&
+                        !symbol.InstancePath.StartsWith(parentPath + ".", StringComparison.OrdinalIgnoreCase))
+                        continue;
+
+                    symbols.Add(new SymbolInfo
+                    {
+                        Name = symbol.InstanceName,
+                        Path = symbol.InstancePath,
+                        DataType = symbol.TypeName
+                    });
+                }
+                return symbols;
+            });
+        }
+        catch (Exception ex)
+        {
+            _logger.LogError(ex, "Failed to browse symbols below {ParentPath} on PLC {Name}", parentPath, _config.Name);
+            throw;
+        }
     }
 
     /// <summary>

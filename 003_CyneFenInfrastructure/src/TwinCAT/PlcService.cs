@@ -25,6 +25,10 @@ public class PlcService : IPlcService
     private readonly ILoggerFactory _loggerFactory;
     private readonly ConcurrentDictionary<int, PlcClient> _clients = new();
     private readonly ConcurrentDictionary<string, IDisposable> _subscriptions = new();
+    /// <summary>
+    /// The error of the last failed connect per id, whose client is not kept.
+    /// </summary>
+    private readonly ConcurrentDictionary<int, string?> _connectErrors = new();
     private bool _disposed;
 
     public event EventHandler<VariableValueChangedEventArgs>? VariableValueChanged;
@@ -61,7 +65,8 @@ public class PlcService : IPlcService
                     {
                         PlcId = config.Id,
                         PlcName = config.Name,
-                        State = state
+                        State = state,
+                        ErrorMessage = state == PlcConnectionState.Error ? client.LastError : null
                     });
                 }
                 catch (Exception ex)
@@ -82,6 +87,7 @@ public class PlcService : IPlcService
             }
             else
             {
+                _connectErrors[config.Id] = client.LastError;
                 client.Dispose();
             }
 
@@ -198,7 +204,7 @@ public class PlcService : IPlcService
         {
             return client.LastError;
         }
-        return null;
+        return _connectErrors.GetValueOrDefault(plcId);
     }
 
     public async Task<object?> ReadVariableAsync(int plcId, string symbolPath)
