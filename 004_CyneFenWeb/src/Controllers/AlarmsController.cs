@@ -212,9 +212,9 @@ public class AlarmsController : ControllerBase
     {
         var log = await _logRepository.GetByIdAsync(id);
         if (log == null) return NotFound();
-        // Only an alarm still in the Triggered state can be acknowledged; an alarm already
-        // acknowledged, cleared or back to normal gets a 400 here instead of reaching the service.
-        if (log.State != AlarmState.Triggered) return BadRequest(new { message = "이미 처리된 알람입니다." });
+        // Only an alarm still in the Active state can be acknowledged; an alarm already
+        // acknowledged or cleared gets a 400 here instead of reaching the service.
+        if (log.State != AlarmState.Active) return BadRequest(new { message = "이미 처리된 알람입니다." });
 
         // The acknowledging user is recorded by identity name. When the principal has no name the
         // literal "Unknown" is stored in AcknowledgedBy.
@@ -233,10 +233,10 @@ public class AlarmsController : ControllerBase
     {
         var log = await _logRepository.GetByIdAsync(id);
         if (log == null) return NotFound();
-        // Clearing is allowed from both Triggered and Acknowledged, so an operator can clear an
-        // alarm without acknowledging it first. Only Cleared and Normal are rejected as already
+        // Clearing is allowed from both Active and Acknowledged, so an operator can clear an
+        // alarm without acknowledging it first. Only Cleared and Inactive are rejected as already
         // resolved.
-        if (log.State == AlarmState.Cleared || log.State == AlarmState.Normal)
+        if (log.State == AlarmState.Cleared || log.State == AlarmState.Inactive)
             return BadRequest(new { message = "이미 해제된 알람입니다." });
 
         await _alarmService.ClearAlarmAsync(id);

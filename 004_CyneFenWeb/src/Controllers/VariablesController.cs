@@ -51,7 +51,8 @@ public class VariablesController : ControllerBase
             Unit = v.Unit,
             EnableLogging = v.EnableLogging,
             LogIntervalMs = v.LogIntervalMs,
-            EnableOnChange = v.EnableOnChange
+            EnableOnChange = v.EnableOnChange,
+            IsPublicWritable = v.IsPublicWritable
         });
         
         return Ok(dtos);
@@ -76,7 +77,8 @@ public class VariablesController : ControllerBase
             Unit = variable.Unit,
             EnableLogging = variable.EnableLogging,
             LogIntervalMs = variable.LogIntervalMs,
-            EnableOnChange = variable.EnableOnChange
+            EnableOnChange = variable.EnableOnChange,
+            IsPublicWritable = variable.IsPublicWritable
         };
         
         return Ok(dto);
@@ -96,6 +98,7 @@ public class VariablesController : ControllerBase
             EnableLogging = dto.EnableLogging,
             LogIntervalMs = dto.LogIntervalMs,
             EnableOnChange = dto.EnableOnChange,
+            IsPublicWritable = dto.IsPublicWritable,
             CreatedAt = DateTime.UtcNow
         };
 
@@ -118,7 +121,8 @@ public class VariablesController : ControllerBase
             Unit = variable.Unit,
             EnableLogging = variable.EnableLogging,
             LogIntervalMs = variable.LogIntervalMs,
-            EnableOnChange = variable.EnableOnChange
+            EnableOnChange = variable.EnableOnChange,
+            IsPublicWritable = variable.IsPublicWritable
         };
 
         // The returned Id and location come from the entity after AddAsync.
@@ -142,6 +146,7 @@ public class VariablesController : ControllerBase
         if (dto.EnableLogging.HasValue) variable.EnableLogging = dto.EnableLogging.Value;
         if (dto.LogIntervalMs.HasValue) variable.LogIntervalMs = dto.LogIntervalMs.Value;
         if (dto.EnableOnChange.HasValue) variable.EnableOnChange = dto.EnableOnChange.Value;
+        if (dto.IsPublicWritable.HasValue) variable.IsPublicWritable = dto.IsPublicWritable.Value;
 
         await _repository.UpdateAsync(variable);
         return NoContent();

@@ -89,7 +89,7 @@ public class VersionController : ControllerBase
             var location = assembly.Location;
             if (!string.IsNullOrEmpty(location))
             {
-                return File.GetLastWriteTime(location).ToString("yyyy-MM-dd");
+                return System.IO.File.GetLastWriteTime(location).ToString("yyyy-MM-dd");
             }
         }
         catch { }

@@ -101,6 +101,7 @@ public class PlcVariableDto
     public bool EnableLogging { get; set; }
     public int LogIntervalMs { get; set; }
     public bool EnableOnChange { get; set; }
+    public bool IsPublicWritable { get; set; }
 }
 
 public class PlcVariableCreateDto
@@ -113,6 +114,7 @@ public class PlcVariableCreateDto
     public bool EnableLogging { get; set; }
     public int LogIntervalMs { get; set; }
     public bool EnableOnChange { get; set; }
+    public bool IsPublicWritable { get; set; }
 }
 
 public class PlcVariableUpdateDto
@@ -122,6 +124,7 @@ public class PlcVariableUpdateDto
     public bool? EnableLogging { get; set; }
     public int? LogIntervalMs { get; set; }
     public bool? EnableOnChange { get; set; }
+    public bool? IsPublicWritable { get; set; }
 }
 
 /// <summary>
