@@ -3,8 +3,10 @@ using Hardcodet.Wpf.TaskbarNotification;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.DependencyInjection;
+using CyneFen.Core.Interfaces;
 using CyneFen.Desktop.Services;
 using CyneFen.Infrastructure.Data;
+using CyneFen.Shared.Enums;
 using CyneFen.Web;
 
 namespace CyneFen.Desktop;
@@ -205,7 +207,9 @@ public partial class App : Application
         try
         {
             // 웹 앱 빌드 및 시작
-            var builder = WebApplication.CreateBuilder();
+            // The content root (releases folder) is the program's folder, not the working directory,
+            // which is System32 when Windows starts the program from the Run key.
+            var builder = WebApplication.CreateBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });
 
             // 지정 포트에서 수신 on
             builder.WebHost.UseUrls($"http://localhost:{AppSettings.WebPort}");
@@ -231,6 +235,20 @@ public partial class App : Application
 
             // 서비스 초기화
             await Program.InitializeServicesAsync(_webApp);
+
+            // PLC 연결 상태를 트레이 아이콘에 표시
+            // The event is raised on PLC threads, and for a first connect before the PLC service
+            // stores the client, so the event's own state counts and the icon is set on the UI
+            // thread. The connects made during initialization came before this subscription, so
+            // their state is shown once here.
+            var plc = _webApp.Services.GetRequiredService<IPlcService>();
+            plc.ConnectionStateChanged += (_, e) =>
+            {
+                var connected = e.State == PlcConnectionState.Connected ||
+                                plc.GetConnectedPlcIds().Any(id => id != e.PlcId && plc.IsConnected(id));
+                Dispatcher.BeginInvoke(() => UpdateTrayIcon(connected));
+            };
+            UpdateTrayIcon(plc.GetConnectedPlcIds().Any(plc.IsConnected));
 
             // StartAsync returns once the server is listening, unlike Run, so startup can continue
             // on the UI thread.
