@@ -1,11 +1,9 @@
 using CyneFen.Core.Interfaces;
 using CyneFen.Infrastructure.Data;
-using CyneFen.Infrastructure.Repositories;
-using CyneFen.Infrastructure.Services;
-using CyneFen.Infrastructure.TwinCAT;
 using CyneFen.Shared.Models;
+using CyneFen.Web;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.Data.Sqlite;
-using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -13,9 +11,10 @@ using Microsoft.Extensions.DependencyInjection;
 namespace CyneFen.Tests;
 
 /// <summary>
-/// The infrastructure services on their own SQLite file, wired as the web program wires them, and
-/// the simulated PLC's one target. The simulated PLC's values are shared by the whole test run,
-/// so the tests run one after another and set the values they rely on.
+/// The infrastructure services on their own SQLite file, wired by the web program's
+/// ConfigureServices but not started, and the simulated PLC's one target. The simulated PLC's
+/// values are shared by the whole test run, so the tests run one after another and set the
+/// values they rely on.
 /// </summary>
 internal sealed class TestServices : IDisposable
 {
@@ -28,19 +27,10 @@ internal sealed class TestServices : IDisposable
 
     public TestServices()
     {
-        var services = new ServiceCollection();
-        services.AddLogging();
-        services.AddDbContext<ApplicationDbContext>(options => options.UseSqlite($"Data Source={_databasePath}"));
-        services.AddScoped<IPlcVariableRepository, PlcVariableRepository>();
-        services.AddScoped<IAlarmRuleRepository, AlarmRuleRepository>();
-        services.AddScoped<IAlarmLogRepository, AlarmLogRepository>();
-        services.AddScoped<IVariableLogRepository, VariableLogRepository>();
-        services.AddScoped<ISystemLogRepository, SystemLogRepository>();
-        services.AddSingleton<IPlcService, PlcService>();
-        services.AddSingleton<IAlarmService, AlarmService>();
-        services.AddSingleton<ILogService, LogService>();
-        services.AddSingleton<IFileLoggingService, FileLoggingService>();
-        Provider = services.BuildServiceProvider();
+        var builder = WebApplication.CreateBuilder();
+        builder.Configuration["ConnectionStrings:DefaultConnection"] = $"Data Source={_databasePath}";
+        Program.ConfigureServices(builder);
+        Provider = builder.Services.BuildServiceProvider();
 
         using var scope = Provider.CreateScope();
         DbInitializer.InitializeAsync(scope.ServiceProvider.GetRequiredService<ApplicationDbContext>()).GetAwaiter().GetResult();
