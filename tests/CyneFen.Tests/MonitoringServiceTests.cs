@@ -49,6 +49,19 @@ public class MonitoringServiceTests
         Assert.Equal(AlarmState.Cleared, log.State);
         Assert.NotNull(log.ClearedAt);
         Assert.Single(triggered);
+
+        // values above the limit evaluated at once raise the rule's alarm once, and the next value below clears it
+        for (var burst = 2; burst <= 4; burst++)
+        {
+            await Task.WhenAll(Enumerable.Range(101, 10).Select(value => services.Plc.WriteVariableAsync(connection.Id, "MAIN.nCounter", Json($"{value}"))));
+            await TestServices.WaitUntilAsync(() => triggered.Count >= burst);
+            await Task.Delay(300);
+            Assert.Equal(burst, triggered.Count);
+            Assert.Single(await alarms.GetActiveAlarmsAsync());
+            await services.Plc.WriteVariableAsync(connection.Id, "MAIN.nCounter", Json("50"));
+            await TestServices.WaitUntilAsync(() => cleared.Count == burst);
+            Assert.Empty(await alarms.GetActiveAlarmsAsync());
+        }
         await services.Plc.DisconnectAllAsync();
     }
 

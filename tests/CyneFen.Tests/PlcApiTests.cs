@@ -52,6 +52,13 @@ public class PlcApiTests
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.PostAsync($"/api/plcconnections/{plcId}/disconnect", null)).StatusCode);
         Assert.Equal(HttpStatusCode.BadRequest, (await admin.GetAsync($"/api/variables/{variableId}/value")).StatusCode);
 
+        // connected again, the variable is watched again: a written value reaches the program
+        var values = new List<object?>();
+        plcService.VariableValueChanged += (_, e) => { lock (values) values.Add(e.Value); };
+        Assert.Equal(HttpStatusCode.OK, (await admin.PostAsync($"/api/plcconnections/{plcId}/connect", null)).StatusCode);
+        await admin.PostAsJsonAsync($"/api/variables/{variableId}/value", new { value = 999 });
+        await TestServices.WaitUntilAsync(() => { lock (values) return values.Contains(999); });
+
         // a connection to a target that does not answer fails with the reason
         var nowhere = (await (await admin.PostAsJsonAsync("/api/plcconnections", new { name = "Nowhere", amsNetId = "10.9.8.7.1.1" })).JsonAsync()).GetProperty("id").GetInt32();
         var failed = await admin.PostAsync($"/api/plcconnections/{nowhere}/connect", null);

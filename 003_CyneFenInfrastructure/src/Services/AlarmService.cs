@@ -174,9 +174,8 @@ public class AlarmService : IAlarmService, IDisposable
                     // Check if duration requirement is met
                     if (duration.TotalMilliseconds >= (rule.DurationMs ?? 0))
                     {
-                        // Only trigger if not already active
-                        if (_alarmStates.TryGetValue(rule.Id, out var currentState) &&
-                            currentState == AlarmState.Inactive)
+                        // Only the evaluation that moves the rule from Inactive to Active triggers
+                        if (_alarmStates.TryUpdate(rule.Id, AlarmState.Active, AlarmState.Inactive))
                         {
                             await TriggerAlarmAsync(rule, value?.ToString(), alarmLogRepo);
                         }
@@ -211,7 +210,7 @@ public class AlarmService : IAlarmService, IDisposable
     }
 
     /// <summary>
-    /// Writes the log before marking the rule Active and notifying subscribers.
+    /// The caller has already marked the rule Active; writes the log and notifies subscribers.
     /// </summary>
     private async Task TriggerAlarmAsync(AlarmRule rule, string? triggerValue, IAlarmLogRepository alarmLogRepo)
     {

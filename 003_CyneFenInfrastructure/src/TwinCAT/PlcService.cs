@@ -102,8 +102,10 @@ public class PlcService : IPlcService
 
     public async Task DisconnectAsync(int plcId)
     {
+        // The PLC's subscriptions are dropped so that a later connect subscribes the new client.
         // Removing first means other callers stop finding this client while it is being
         // disconnected and disposed.
+        UnsubscribeAll(plcId);
         if (_clients.TryRemove(plcId, out var client))
         {
             await client.DisconnectAsync();
