@@ -26,7 +26,7 @@ public class PlcService : IPlcService
     private readonly ConcurrentDictionary<int, PlcClient> _clients = new();
     private readonly ConcurrentDictionary<string, IDisposable> _subscriptions = new();
     /// <summary>
-    /// The error of the last failed connect per id, whose client is not kept.
+    /// The error of the last failed connect per id, whose client is not kept, until a connect succeeds.
     /// </summary>
     private readonly ConcurrentDictionary<int, string?> _connectErrors = new();
     private bool _disposed;
@@ -83,6 +83,7 @@ public class PlcService : IPlcService
                 // A client is only stored after a successful connect. A failed attempt leaves no
                 // entry, so GetConnectionState reports Disconnected for it.
                 _clients[config.Id] = client;
+                _connectErrors.TryRemove(config.Id, out _);
                 _logger.LogInformation("PLC {PlcName} ({PlcId}) connected successfully", config.Name, config.Id);
             }
             else
