@@ -80,7 +80,7 @@ public class LogApiTests
         await admin.PostAsync($"/api/plcconnections/{plcId}/connect", null);
         var folder = Path.Combine(factory.Root, "csv");
         var id = (await (await admin.PostAsJsonAsync("/api/logfiles", new { name = "press", filePath = folder, logIntervalMs = 100 })).JsonAsync()).GetProperty("id").GetInt32();
-        await admin.PostAsJsonAsync($"/api/logfiles/{id}/variables", new { plcVariableId = counter, columnName = "Count" });
+        var countColumn = (await (await admin.PostAsJsonAsync($"/api/logfiles/{id}/variables", new { plcVariableId = counter, columnName = "Count" })).JsonAsync()).GetProperty("id").GetInt32();
 
         var fileName = $"press_{DateTime.Now:yyyyMMdd}.csv";
         await TestServices.WaitUntilAsync(() => admin.GetAsync($"/api/logfiles/{id}/files/content?fileName={fileName}&pageSize=2").Result
@@ -103,5 +103,15 @@ public class LogApiTests
         var logger = statuses.GetProperty(id.ToString());
         Assert.True(logger.GetProperty("isActive").GetBoolean());
         Assert.True(logger.GetProperty("recordsWritten").GetInt32() >= 2);
+
+        // a reorder reaches the running logger: the records that follow have the columns in the new order
+        var status = (await (await admin.PostAsJsonAsync("/api/variables", new { plcConnectionId = plcId, symbolPath = "MAIN.sStatus", dataType = "STRING" })).JsonAsync()).GetProperty("id").GetInt32();
+        await admin.PostAsJsonAsync($"/api/variables/{status}/value", new { value = "RUN" });
+        await admin.PostAsJsonAsync($"/api/variables/{counter}/value", new { value = 5 });
+        var statusColumn = (await (await admin.PostAsJsonAsync($"/api/logfiles/{id}/variables", new { plcVariableId = status, columnOrder = 1 })).JsonAsync()).GetProperty("id").GetInt32();
+        string LastRecord() => admin.GetStringAsync($"/api/logfiles/{id}/files/download?fileName={fileName}").Result.TrimEnd().Split('\n')[^1].TrimEnd('\r');
+        await TestServices.WaitUntilAsync(() => LastRecord().EndsWith(",5,RUN"));
+        await admin.PutAsJsonAsync($"/api/logfiles/{id}/variables/reorder", new[] { statusColumn, countColumn });
+        await TestServices.WaitUntilAsync(() => LastRecord().EndsWith(",RUN,5"));
     }
 }

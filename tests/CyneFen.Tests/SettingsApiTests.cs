@@ -56,5 +56,16 @@ public class SettingsApiTests
         var valid = await (await admin.PostAsJsonAsync("/api/settings/validate-path", new { path = Path.Combine(root, "new") })).JsonAsync();
         Assert.Equal((true, false, true), (valid.GetProperty("isValid").GetBoolean(), valid.GetProperty("exists").GetBoolean(), valid.GetProperty("canCreate").GetBoolean()));
         Assert.False(Directory.Exists(Path.Combine(root, "new")));
+
+        // browsing the server's folders and images is the admin's, like the settings it serves
+        var operatorClient = await factory.SignInAsync("operator");
+        Assert.All(new[]
+        {
+            await operatorClient.PostAsJsonAsync("/api/settings/browse/folders", new { path = root }),
+            await operatorClient.PostAsJsonAsync("/api/settings/browse/images", new { path = root }),
+            await operatorClient.GetAsync($"/api/settings/image?path={Uri.EscapeDataString(Path.Combine(root, "logo.png"))}"),
+            await operatorClient.PostAsJsonAsync("/api/settings/validate-path", new { path = Path.Combine(root, "a", "b") })
+        }, response => Assert.Equal(HttpStatusCode.Forbidden, response.StatusCode));
+        Assert.False(Directory.Exists(Path.Combine(root, "a")));
     }
 }

@@ -51,7 +51,19 @@ public class UpdateApiTests
 
         await using var factory = new WebFactory();
         var client = factory.CreateClient();
-        Assert.Equal("1.0.0", (await (await client.GetAsync("/api/version")).JsonAsync()).GetProperty("version").GetString());
+        // the build date is the program file's, whatever the build adds to the informational version
+        var program = typeof(CyneFen.Web.Program).Assembly.Location;
+        var built = File.GetLastWriteTime(program);
+        File.SetLastWriteTime(program, new DateTime(2024, 5, 6, 12, 0, 0));
+        try
+        {
+            var version = await (await client.GetAsync("/api/version")).JsonAsync();
+            Assert.Equal(("1.0.0", "2024-05-06"), (version.GetProperty("version").GetString(), version.GetProperty("buildDate").GetString()));
+        }
+        finally
+        {
+            File.SetLastWriteTime(program, built);
+        }
         Assert.Equal(HttpStatusCode.Unauthorized, (await client.GetAsync("/api/version/check-update")).StatusCode);
         var admin = await factory.SignInAsync("admin");
         try

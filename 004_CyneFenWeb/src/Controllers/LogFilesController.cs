@@ -287,8 +287,11 @@ public class LogFilesController : ControllerBase
             }
         }
 
-        // Unlike the other changes, reordering saves without reloading the logging configuration.
         await _dbContext.SaveChangesAsync();
+
+        // 설정 리로드
+        await _fileLoggingService.ReloadConfigurationAsync();
+
         return NoContent();
     }
 

@@ -193,6 +193,7 @@ public class SettingsController : ControllerBase
     /// 폴더 탐색
     /// </summary>
     [HttpPost("browse/folders")]
+    [Authorize(Roles = "Admin")]
     public ActionResult<FolderBrowseResult> BrowseFolders([FromBody] FolderBrowseRequest request)
     {
         try
@@ -343,6 +344,7 @@ public class SettingsController : ControllerBase
     /// 이미지 파일 탐색
     /// </summary>
     [HttpPost("browse/images")]
+    [Authorize(Roles = "Admin")]
     public ActionResult<ImageBrowseResult> BrowseImages([FromBody] ImageBrowseRequest request)
     {
         try
@@ -482,6 +484,7 @@ public class SettingsController : ControllerBase
     /// 이미지 파일 조회 (미리보기용)
     /// </summary>
     [HttpGet("image")]
+    [Authorize(Roles = "Admin")]
     public IActionResult GetImage([FromQuery] string path)
     {
         try
@@ -530,6 +533,7 @@ public class SettingsController : ControllerBase
     /// 경로 유효성 검사 및 생성 가능 여부 확인
     /// </summary>
     [HttpPost("validate-path")]
+    [Authorize(Roles = "Admin")]
     public ActionResult<PathValidationResult> ValidatePath([FromBody] PathValidationRequest request)
     {
         try
@@ -560,8 +564,12 @@ public class SettingsController : ControllerBase
                     }
                     else
                     {
+                        // The folders that the check creates are removed again from the topmost one.
+                        var created = path;
+                        while (Path.GetDirectoryName(created) is { } parent && !Directory.Exists(parent))
+                            created = parent;
                         Directory.CreateDirectory(path);
-                        Directory.Delete(path);
+                        Directory.Delete(created, true);
                         canCreate = true;
                     }
                 }

@@ -78,11 +78,11 @@ public class VersionController : ControllerBase
             var informationalVersion = assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>();
             if (informationalVersion != null)
             {
-                // A '+' in the informational version makes the build date today's date rather than
-                // a file time.
+                // A '+' in the informational version carries build metadata such as the source
+                // revision, not a date, so the build date is the assembly file's time here too.
                 if (informationalVersion.InformationalVersion.Contains('+'))
                 {
-                    return DateTime.Now.ToString("yyyy-MM-dd");
+                    return System.IO.File.GetLastWriteTime(assembly.Location).ToString("yyyy-MM-dd");
                 }
             }
 
