@@ -1,3 +1,4 @@
+using System.Globalization;
 using CyneFen.Core.Services;
 using Microsoft.Extensions.Logging.Abstractions;
 
@@ -33,6 +34,19 @@ public class AlarmConditionEngineTests
         Assert.False(_engine.EvaluateCondition("MAIN.nOther != 1", Values(("MAIN.nCounter", 5))));
         Assert.False(_engine.EvaluateCondition("MAIN.nCounter != 1", Values(("MAIN.nCounter", null))));
         Assert.False(_engine.EvaluateCondition("no operator here", Values(("no operator here", 1))));
+
+        // a fractional limit written with a point reads the same where the decimal separator is a comma
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            Assert.True(_engine.EvaluateCondition("MAIN.fTemp > 80.5", Values(("MAIN.fTemp", 100.0))));
+            Assert.True(_engine.EvaluateCondition("""{"Type":"comparison","Variable":"MAIN.fTemp","Operator":">","Value":"80.5"}""", Values(("MAIN.fTemp", 100.0))));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     private const string Tree = """

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using CyneFen.Core.Interfaces;
 using CyneFen.Infrastructure.Services;
@@ -19,7 +20,10 @@ public class MonitoringServiceTests
     public async Task AlarmRaisesWhenTheConditionHoldsAndClearsWhenItStops()
     {
         using var services = new TestServices();
-        var rule = new AlarmRule { Name = "Counter high", Condition = "MAIN.nCounter > 100", Severity = AlarmSeverity.Warning, IsEnabled = true };
+        // a fractional limit written with a point, where the decimal separator is a comma; the
+        // culture flows to the evaluations and goes back when the test ends
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        var rule = new AlarmRule { Name = "Counter high", Condition = "MAIN.nCounter > 100.5", Severity = AlarmSeverity.Warning, IsEnabled = true };
         services.Db(context => context.AlarmRules.Add(rule));
         var alarms = services.Provider.GetRequiredService<IAlarmService>();
         var triggered = new List<ActiveAlarmDto>();

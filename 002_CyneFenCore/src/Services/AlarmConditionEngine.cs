@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using CyneFen.Shared.Models;
 using Microsoft.Extensions.Logging;
@@ -250,9 +251,9 @@ namespace CyneFen.Core.Services
                     }
 
                     var varNum = ConvertToDouble(varValue);
-                    // double.TryParse with no format provider reads the literal using the current
-                    // culture.
-                    var valNum = double.TryParse(valueStr, out var val) ? val : (double?)null;
+                    // The literal is read with the invariant culture, so a point is always the
+                    // decimal separator.
+                    var valNum = double.TryParse(valueStr, CultureInfo.InvariantCulture, out var val) ? val : (double?)null;
 
                     if (varNum != null && valNum != null)
                     {
@@ -402,13 +403,13 @@ namespace CyneFen.Core.Services
                 byte b => b,
                 decimal dec => (double)dec,
                 bool bo => bo ? 1.0 : 0.0,
-                string str => double.TryParse(str, out var d) ? d : (double?)null,
+                string str => double.TryParse(str, CultureInfo.InvariantCulture, out var d) ? d : (double?)null,
                 JsonElement je => je.ValueKind switch
                 {
                     JsonValueKind.Number => je.GetDouble(),
                     JsonValueKind.True => 1.0,
                     JsonValueKind.False => 0.0,
-                    JsonValueKind.String => double.TryParse(je.GetString(), out var d) ? d : (double?)null,
+                    JsonValueKind.String => double.TryParse(je.GetString(), CultureInfo.InvariantCulture, out var d) ? d : (double?)null,
                     _ => null
                 },
                 _ => null

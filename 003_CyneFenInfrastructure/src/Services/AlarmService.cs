@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Globalization;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.DependencyInjection;
 using CyneFen.Core.Interfaces;
@@ -282,9 +283,10 @@ public class AlarmService : IAlarmService, IDisposable
             if (op == null || rightOperand == null || value == null)
                 return false;
 
-            // Try to compare based on value type
-            if (double.TryParse(value.ToString(), out var numValue) &&
-                double.TryParse(rightOperand, out var numRight))
+            // Try to compare based on value type; both sides are read with the invariant culture,
+            // so a point is always the decimal separator.
+            if (double.TryParse(Convert.ToString(value, CultureInfo.InvariantCulture), CultureInfo.InvariantCulture, out var numValue) &&
+                double.TryParse(rightOperand, CultureInfo.InvariantCulture, out var numRight))
             {
                 return op switch
                 {
