@@ -261,6 +261,14 @@ public partial class App : Application
         }
         catch (Exception ex)
         {
+            // An app built by a failed start is stopped and released with its services, so the
+            // next start does not leave it running behind the new one.
+            if (!_isServerRunning && _webApp != null)
+            {
+                await _webApp.StopAsync();
+                await _webApp.DisposeAsync();
+                _webApp = null;
+            }
             MessageBox.Show($"웹 서버 시작 실패: {ex.Message}\n\n{ex.StackTrace}", "오류", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
