@@ -25,6 +25,8 @@ public class MonitoringServiceTests
         CultureInfo.CurrentCulture = new CultureInfo("de-DE");
         var rule = new AlarmRule { Name = "Counter high", Condition = "MAIN.nCounter > 100.5", Severity = AlarmSeverity.Warning, IsEnabled = true };
         services.Db(context => context.AlarmRules.Add(rule));
+        // a rule on a longer path that starts with the written one is not evaluated with its value
+        services.Db(context => context.AlarmRules.Add(new AlarmRule { Name = "Limit high", Condition = "MAIN.nCounterLimit > 100", IsEnabled = true }));
         var alarms = services.Provider.GetRequiredService<IAlarmService>();
         var triggered = new List<ActiveAlarmDto>();
         var cleared = new List<long>();
@@ -49,6 +51,8 @@ public class MonitoringServiceTests
         await services.Plc.WriteVariableAsync(connection.Id, "MAIN.nCounter", Json("50"));
         await TestServices.WaitUntilAsync(() => cleared.Count == 1);
         Assert.Equal(alarm.Id, cleared[0]);
+        // an acknowledge that comes after the clear leaves the alarm cleared
+        await alarms.AcknowledgeAlarmAsync(alarm.Id, "operator");
         var log = services.Query(context => context.AlarmLogs.Single());
         Assert.Equal(AlarmState.Cleared, log.State);
         Assert.NotNull(log.ClearedAt);
@@ -66,6 +70,7 @@ public class MonitoringServiceTests
             await TestServices.WaitUntilAsync(() => cleared.Count == burst);
             Assert.Empty(await alarms.GetActiveAlarmsAsync());
         }
+        Assert.All(triggered, a => Assert.Equal(rule.Id, a.AlarmRuleId));
         await services.Plc.DisconnectAllAsync();
     }
 
@@ -128,6 +133,15 @@ public class MonitoringServiceTests
         await services.Plc.WriteVariableAsync(connection.Id, "MAIN.nCounter", Json("5"));
         await services.Plc.WriteVariableAsync(connection.Id, "MAIN.sStatus", Json("\"A,\\\"B\\\"\""));
         services.Plc.SubscribeVariables(connection.Id, connection.Variables);
+        // a full file is continued in a numbered one
+        Directory.CreateDirectory(folder);
+        var full = Path.Combine(folder, $"full_{DateTime.Now:yyyyMMdd}.csv");
+        File.WriteAllText(full, new string('x', 1024 * 1024));
+        services.Db(context => context.LogFileDefinitions.Add(new LogFileDefinition
+        {
+            Name = "full", FilePath = folder, LogIntervalMs = 100, MaxFileSizeMb = 1,
+            Variables = { new LogFileVariable { PlcVariableId = counter.Id } }
+        }));
         services.Db(context => context.LogFileDefinitions.Add(new LogFileDefinition
         {
             Name = "line1",
@@ -145,6 +159,13 @@ public class MonitoringServiceTests
         var file = Path.Combine(folder, $"line1_{DateTime.Now:yyyyMMdd}.csv");
         await TestServices.WaitUntilAsync(() => File.Exists(file) && ReadLines(file).Length >= 3);
         await fileLogging.StopAsync();
+        // started again, the loggers write again
+        var written = ReadLines(file).Length;
+        await fileLogging.StartAsync();
+        await TestServices.WaitUntilAsync(() => ReadLines(file).Length > written);
+        await fileLogging.StopAsync();
+        Assert.Equal(1024 * 1024, new FileInfo(full).Length);
+        Assert.Equal("Timestamp,Counter", ReadLines(Path.Combine(folder, $"full_{DateTime.Now:yyyyMMdd}_1.csv"))[0]);
 
         var lines = ReadLines(file);
         Assert.Equal("Timestamp,Counter,\"Status, text\"", lines[0]);

@@ -69,9 +69,9 @@ public class AlarmLogRepository : Repository<AlarmLog>, IAlarmLogRepository
         // An unknown id is silently ignored, with no error returned.
         var log = await _dbSet.FindAsync(id);
 
-        if (log != null)
+        // An alarm already cleared stays cleared, so it does not come back into the active list.
+        if (log != null && log.State != AlarmState.Cleared)
         {
-            // Any state is overwritten, including Cleared.
             log.State = AlarmState.Acknowledged;
             log.AcknowledgedAt = DateTime.UtcNow;
             log.AcknowledgedBy = acknowledgedBy;

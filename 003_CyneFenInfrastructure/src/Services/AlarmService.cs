@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Globalization;
+using System.Text.RegularExpressions;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.DependencyInjection;
 using CyneFen.Core.Interfaces;
@@ -156,8 +157,8 @@ public class AlarmService : IAlarmService, IDisposable
         var rules = await alarmRuleRepo.GetEnabledRulesAsync();
 
         // Every enabled rule is reloaded on each change, and a rule matches when its condition
-        // text contains the symbol path anywhere as a substring.
-        foreach (var rule in rules.Where(r => r.Condition.Contains(symbolPath)))
+        // names the symbol path as a whole, not as the start or end of a longer path.
+        foreach (var rule in rules.Where(r => Regex.IsMatch(r.Condition, $@"(?<![\w.]){Regex.Escape(symbolPath)}(?![\w.\[])")))
         {
             _alarmStates.TryAdd(rule.Id, AlarmState.Inactive);
 

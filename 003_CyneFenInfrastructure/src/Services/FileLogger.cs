@@ -210,6 +210,13 @@ internal class FileLogger : IDisposable
             // 파일명 생성
             var fileName = GenerateFileName(config);
             var filePath = Path.Combine(basePath, fileName);
+            // A file that has reached the size limit is continued in the next numbered file
+            // (name_1.csv, name_2.csv, ...), as a pattern without a time token names it again.
+            for (var part = 1; config.MaxFileSizeMb > 0 && File.Exists(filePath) &&
+                 new FileInfo(filePath).Length >= config.MaxFileSizeMb * 1024L * 1024; part++)
+            {
+                filePath = Path.Combine(basePath, $"{Path.GetFileNameWithoutExtension(fileName)}_{part}{Path.GetExtension(fileName)}");
+            }
 
             // 파일 변경 또는 크기 초과 시 새 파일 생성
             if (_currentFilePath != filePath || _currentWriter == null ||

@@ -22,10 +22,10 @@ public class FileLoggingService : IFileLoggingService, IDisposable
     /// </summary>
     private readonly ConcurrentDictionary<int, FileLogger> _loggers = new();
     /// <summary>
-    /// One token shared by every logger. Once cancelled by StopAsync it is never recreated, so
-    /// loggers added by a later StartAsync get an already-cancelled token.
+    /// One token shared by every logger. StopAsync cancels it, and StartAsync makes a new one, so
+    /// the loggers of a later start run again.
     /// </summary>
-    private readonly CancellationTokenSource _cts = new();
+    private CancellationTokenSource _cts = new();
     private bool _isRunning;
 
     public bool IsRunning => _isRunning;
@@ -50,6 +50,7 @@ public class FileLoggingService : IFileLoggingService, IDisposable
 
         _logger.LogInformation("Starting file logging service...");
         _isRunning = true;
+        _cts = new CancellationTokenSource();
 
         // Load log file configurations and start loggers
         await ReloadConfigurationAsync();
@@ -73,6 +74,7 @@ public class FileLoggingService : IFileLoggingService, IDisposable
         foreach (var logger in _loggers.Values)
         {
             await logger.StopAsync();
+            logger.Dispose();
         }
 
         _loggers.Clear();
@@ -109,6 +111,7 @@ public class FileLoggingService : IFileLoggingService, IDisposable
             if (_loggers.TryRemove(id, out var logger))
             {
                 await logger.StopAsync();
+                logger.Dispose();
                 _logger.LogInformation("Removed file logger: {LogFileName}", logger.LogFileName);
             }
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
@@ -20,9 +21,10 @@ public class PlcClient : IDisposable
 {
     private readonly ILogger<PlcClient> _logger;
     private readonly PlcConnection _config;
-    private readonly Dictionary<string, IDisposable> _subscriptions = new();
-    private readonly Dictionary<string, object?> _variableCache = new();
-    private readonly Dictionary<string, uint> _variableHandles = new();
+    // Notifications, reconnects and callers on several threads use these at once.
+    private readonly ConcurrentDictionary<string, IDisposable> _subscriptions = new();
+    private readonly ConcurrentDictionary<string, object?> _variableCache = new();
+    private readonly ConcurrentDictionary<string, uint> _variableHandles = new();
     private AdsClient? _adsClient;
     private bool _disposed;
     private System.Threading.Timer? _reconnectTimer;
@@ -62,8 +64,10 @@ public class PlcClient : IDisposable
         try
         {
             SetState(PlcConnectionState.Connecting);
-            // An explicit connect starts a fresh retry budget.
+            // An explicit connect starts a fresh retry budget and turns auto-reconnect back on
+            // after a manual disconnect.
             _reconnectAttempts = 0;
+            _autoReconnectEnabled = true;
 
             _adsClient = new AdsClient();
 
@@ -340,6 +344,11 @@ public class PlcClient : IDisposable
             StopConnectionMonitoring();
             _reconnectTimer?.Dispose();
             _reconnectTimer = null;
+            // A reconnect that was scheduled and is now cancelled no longer holds the flag.
+            lock (_reconnectLock)
+            {
+                _isReconnecting = false;
+            }
             
             // Unsubscribe all
             UnsubscribeAll();
@@ -478,10 +487,11 @@ public class PlcClient : IDisposable
         // branch.
         var dataTypeLower = plcDataType.ToLowerInvariant();
         
-        // A JSON number converts by PLC type, for example 42 for "dint" becomes long 42. GetInt64
-        // and GetInt32 throw for a non-integral number such as 1.5, and WriteVariableAsync logs
-        // and rethrows that error. Unlisted types give long 3 for 3 and double 3.5 for 3.5. JSON
-        // null becomes an empty string, and objects or arrays become their raw JSON text.
+        // A JSON number converts to the CLR type of the PLC type's size, for example 42 for "dint"
+        // becomes int 42. The Get methods throw for a non-integral or out-of-range number such as
+        // 1.5, and WriteVariableAsync logs and rethrows that error. Unlisted types give long 3 for
+        // 3 and double 3.5 for 3.5. JSON null becomes an empty string, and objects or arrays
+        // become their raw JSON text.
         return jsonElement.ValueKind switch
         {
             System.Text.Json.JsonValueKind.String => jsonElement.GetString() ?? string.Empty,
@@ -489,16 +499,15 @@ public class PlcClient : IDisposable
             {
                 // Integer types
                 "bool" or "bit" => jsonElement.GetInt32() != 0,
-                "dint" or "lint" or "int" => (long)jsonElement.GetInt64(),
+                "int" => jsonElement.GetInt16(),
                 "sint" or "int8" => (sbyte)jsonElement.GetInt32(),
                 "byte" or "usint" or "uint8" => (byte)jsonElement.GetInt32(),
-                "uint" or "udint" or "ulint" => jsonElement.GetUInt64(),
-                "word" or "int16" => (short)jsonElement.GetInt32(),
-                "uint16" => (ushort)jsonElement.GetInt32(),
-                "int32" => jsonElement.GetInt32(),
-                "dword" or "uint32" => jsonElement.GetUInt32(),
-                "int64" => jsonElement.GetInt64(),
-                "lword" or "uint64" => jsonElement.GetUInt64(),
+                "int16" => (short)jsonElement.GetInt32(),
+                "word" or "uint" or "uint16" => jsonElement.GetUInt16(),
+                "dint" or "int32" => jsonElement.GetInt32(),
+                "dword" or "udint" or "uint32" => jsonElement.GetUInt32(),
+                "lint" or "int64" => jsonElement.GetInt64(),
+                "lword" or "ulint" or "uint64" => jsonElement.GetUInt64(),
                 // Float types
                 "real" or "float" => (float)jsonElement.GetSingle(),
                 "lreal" or "double" => jsonElement.GetDouble(),
@@ -620,7 +629,7 @@ public class PlcClient : IDisposable
                 return () =>
                 {
                     subscription.Dispose();
-                    _subscriptions.Remove(symbolPath);
+                    _subscriptions.TryRemove(symbolPath, out _);
                 };
             }
             catch (Exception ex)
@@ -642,8 +651,8 @@ public class PlcClient : IDisposable
         if (_subscriptions.TryGetValue(symbolPath, out var subscription))
         {
             subscription.Dispose();
-            _subscriptions.Remove(symbolPath);
-            _variableCache.Remove(symbolPath);
+            _subscriptions.TryRemove(symbolPath, out _);
+            _variableCache.TryRemove(symbolPath, out _);
         }
     }
 
@@ -674,12 +683,16 @@ public class PlcClient : IDisposable
 
     private uint GetOrCreateHandle(string symbolPath)
     {
-        if (!_variableHandles.TryGetValue(symbolPath, out var handle))
+        // Locked so that two callers of one path do not both create a handle and lose one.
+        lock (_variableHandles)
         {
-            handle = _adsClient!.CreateVariableHandle(symbolPath);
-            _variableHandles[symbolPath] = handle;
+            if (!_variableHandles.TryGetValue(symbolPath, out var handle))
+            {
+                handle = _adsClient!.CreateVariableHandle(symbolPath);
+                _variableHandles[symbolPath] = handle;
+            }
+            return handle;
         }
-        return handle;
     }
 
     private void ClearAllHandles()
