@@ -78,6 +78,8 @@ public class PlcService : IPlcService
             // The state handler is attached before connecting, so state changes during a failed
             // attempt are still forwarded.
             var result = await client.ConnectAsync();
+            // A client is only stored after a successful connect. A failed attempt leaves no
+            // entry, so GetConnectionState reports Disconnected for it.
             if (result && !_clients.TryAdd(config.Id, client))
             {
                 // A concurrent connect for the same id stored its client first, so this one is
@@ -86,8 +88,6 @@ public class PlcService : IPlcService
             }
             else if (result)
             {
-                // A client is only stored after a successful connect. A failed attempt leaves no
-                // entry, so GetConnectionState reports Disconnected for it.
                 _connectErrors.TryRemove(config.Id, out _);
                 _logger.LogInformation("PLC {PlcName} ({PlcId}) connected successfully", config.Name, config.Id);
             }
